@@ -629,11 +629,13 @@ namespace zalnelia
 			function = sb.toString();
 			sb.clear();
 			// plv starts at 1 for the opening '(' already consumed; only a ')' that brings it to 0
-			// ends the argument list. Note plv is never incremented, so an inner '(' is not
-			// tracked.
+			// ends the argument list, so the parentheses of an inner call stay in its argument.
 			int plv = 1;
 			while(i != null) {
 				char c = i.getNextChar();
+				if(c == '(') {
+					plv++;
+				}
 				if(c == ')') {
 					plv--;
 				}
