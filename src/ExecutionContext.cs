@@ -185,13 +185,14 @@ namespace zalnelia
 		
 		/// <summary>
 		/// Each URL is URL-encoded so commas inside a URL cannot be confused with the separator.
+		/// Written from the end of the list, so setRepositoriesAsString loads the same order back.
 		/// </summary>
 		public string getRepositoriesAsString()
 		{
 			var sb = new StringBuilder();
 			if(repositories!=null) {
 				int n = 0, nn = repositories.Count;
-				for(n=0; n<nn; n++) {
+				for(n=nn-1; n>=0; n--) {
 					var repo = repositories[n];
 					if(repo!=null) {
 						string u = repo.toUrl();
@@ -611,7 +612,7 @@ namespace zalnelia
 		
 		/// <summary>
 		/// Parses "name(arg1,arg2)". The name is everything before the first '('. Arguments are
-		/// split on ',' at any depth and each is itself expanded with processExpression.
+		/// split on ',' outside inner parentheses and each is itself expanded with processExpression.
 		/// </summary>
 		public string executeFunctionCallExpressionString(SourceReference source, string str, Dictionary<string,string> props)
 		{
@@ -629,7 +630,8 @@ namespace zalnelia
 			function = sb.toString();
 			sb.clear();
 			// plv starts at 1 for the opening '(' already consumed; only a ')' that brings it to 0
-			// ends the argument list, so the parentheses of an inner call stay in its argument.
+			// ends the argument list and only a ',' at level 1 splits it, so an inner call stays
+			// whole in its argument.
 			int plv = 1;
 			while(i != null) {
 				char c = i.getNextChar();
@@ -639,7 +641,7 @@ namespace zalnelia
 				if(c == ')') {
 					plv--;
 				}
-				if(c < 1 || (c == ')' && plv == 0) || c == ',') {
+				if(c < 1 || (c == ')' && plv == 0) || (c == ',' && plv == 1)) {
 					string si = sb.toString();
 					sb.clear();
 					if(si != null) {

@@ -112,7 +112,7 @@ namespace zalnelia.Tests
 			Assert.Equal("acme%3Akit=%2Fa%20b%2Cc", ec.getCustomPackagePathsAsString());
 			ec.setRepositoriesAsString("file%3A%2F%2F%2Fr%2C1,%2Fr2");
 			Assert.Equal("/r2", ec.getRepositories()[0].toUrl());
-			Assert.Equal("%2Fr2,file%3A%2F%2F%2Fr%2C1", ec.getRepositoriesAsString());
+			Assert.Equal("file%3A%2F%2F%2Fr%2C1,%2Fr2", ec.getRepositoriesAsString());
 		}
 
 		[Fact]

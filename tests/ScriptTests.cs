@@ -33,13 +33,13 @@ namespace zalnelia.Tests
 			z.settings["ZT"] = "/var/z.txt";
 			z.write("a.qx", "main {\n"
 				+"info ${=getBasename(/a/b.txt)} ${=getBasenameWithoutExtension(/a/b.txt)} ${=getIdNameForPath(pkg.d)} ${=getIdNameForPath(/a/c.txt)}\n"
-				+"info date ${=getDateString()} env ${=getEnvironmentVariable(ZT)} inner ${=getBasename(${=getEnvironmentVariable(ZT)})}\n"
+				+"info date ${=getDateString()} env ${=getEnvironmentVariable(ZT)} inner ${=getBasename(${=getEnvironmentVariable(ZT)})} ${=getBasename(${=getBasename(/x/a,b)})}\n"
 				+"info sh ${=getSystemCommandPath(sh)}\n"
 				+"info self ${=getZalneliaRuntimePath()}\n"
 				+"info ${=unknown(x)}\n}\n");
 			Assert.Equal(1, z.run("a.qx"));
 			Assert.Contains("b.txt b pkg.d c\n", z.output);
-			Assert.Contains("date "+today+" env /var/z.txt inner z.txt\n", z.output);
+			Assert.Contains("date "+today+" env /var/z.txt inner z.txt a\n", z.output);
 			Assert.Matches("sh /.*/sh\n", z.output);
 			Assert.Matches("self /\\S*dotnet "+Regex.Escape(typeof(ExecutionContext).Assembly.Location)+"\n", z.output);
 			Assert.Contains("a.qx:6: Call to unsupported function: `unknown'", z.output);
