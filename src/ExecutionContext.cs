@@ -374,20 +374,20 @@ namespace zalnelia
 				for(n=0; n<nn; n++) {
 					var repo = l[n];
 					if(repo!=null) {
-						object po = null;
+						object installer = null;
 						if(platforms != null) {
 							int pn = 0, pnn = platforms.Count;
 							for(pn=0; pn<pnn; pn++) {
 								string p = platforms[pn];
 								if(p!=null) {
-									po = repo.findInstaller(ctx, desc, p);
-									if(po!=null) {
+									installer = repo.findInstaller(ctx, desc, p);
+									if(installer!=null) {
 										break;
 									}
 								}
 							}
 						}
-						if(po == null) {
+						if(installer == null) {
 							Log.debug(ctx, "Repository `"+repo.getRepositoryName()+"' does not have package: `"+desc.toString()+"'");
 							continue;
 						}
@@ -395,7 +395,7 @@ namespace zalnelia
 						if(dir == null) {
 							throw ExceptionWithString.forString("Failed to determine directory for package: `"+desc.toString()+"'");
 						}
-						var package = repo.getInstaller(ctx, desc, po, null);
+						var package = repo.getInstaller(ctx, desc, installer, null);
 						if(package == null) {
 							throw ExceptionWithString.forString("Retrieval of package failed: `"+desc.toString()+"'");
 						}
@@ -511,12 +511,12 @@ namespace zalnelia
 				return null;
 			}
 			if(file.hasExtension("dll") || file.hasExtension("qx")) {
-				var qx = ProcessLauncher.forSelf();
-				if(qx == null) {
+				var runtime = ProcessLauncher.forSelf();
+				if(runtime == null) {
 					return null;
 				}
-				qx.addToParams(file.getPath());
-				return qx;
+				runtime.addToParams(file.getPath());
+				return runtime;
 			}
 			var r = ProcessLauncher.forFile(file, null);
 			if(r == null) {
@@ -583,29 +583,29 @@ namespace zalnelia
 				return DateTime.forNow().toStringDate('\0');
 			}
 			if(String.equals(function, "getSystemCommandPath")) {
-				string if0 = Vector.get(args, 0);
-				if(if0 == null) {
+				string command = Vector.get(args, 0);
+				if(command == null) {
 					return null;
 				}
-				var r = Environment.findCommand(if0);
+				var r = Environment.findCommand(command);
 				if(r==null) {
 					return null;
 				}
 				return r.getPath();
 			}
 			if(String.equals(function, "getZalneliaRuntimePath")) {
-				var merelyRuntime = ProcessLauncher.forSelf();
-				if(merelyRuntime == null) {
+				var runtime = ProcessLauncher.forSelf();
+				if(runtime == null) {
 					return null;
 				}
-				return merelyRuntime.getFullCommandString(false);
+				return runtime.getFullCommandString(false);
 			}
 			if(String.equals(function, "getEnvironmentVariable")) {
-				string if0 = Vector.get(args, 0);
-				if(if0 == null) {
+				string name = Vector.get(args, 0);
+				if(name == null) {
 					return null;
 				}
-				return Environment.getVariable(if0);
+				return Environment.getVariable(name);
 			}
 			throw ScriptException.forError(source, "Call to unsupported function: `"+function+"'");
 		}
@@ -761,9 +761,9 @@ namespace zalnelia
 							string lv = String.getSubString(v, 2, String.getLength(v)-3);
 							if(String.equals(lv, "*")) {
 								if(oargs != null) {
-									int nn1 = 0, nn11 = oargs.Count;
-									for(nn1=0; nn1<nn11; nn1++) {
-										string oa = oargs[nn1];
+									int n1 = 0, nn1 = oargs.Count;
+									for(n1=0; n1<nn1; n1++) {
+										string oa = oargs[n1];
 										if(oa != null) {
 											l.Add(oa);
 										}
@@ -867,20 +867,20 @@ namespace zalnelia
 					if(ss != null) {
 						var s = processStatement(ss, props, sargs);
 						string command = s.getCommand();
-						List<string> sugargs = s.getArguments();
+						List<string> statementArgs = s.getArguments();
 						if(String.equals(command, "exec")) {
 							string progpath = null;
-							var args_ = new List<string>();
-							if(sugargs != null) {
-								int n2 = 0, nn2 = sugargs.Count;
+							var progargs = new List<string>();
+							if(statementArgs != null) {
+								int n2 = 0, nn2 = statementArgs.Count;
 								for(n2=0; n2<nn2; n2++) {
-									string x = sugargs[n2];
+									string x = statementArgs[n2];
 									if(x != null) {
 										if(progpath == null) {
 											progpath = x;
 										}
 										else {
-											args_.Add(x);
+											progargs.Add(x);
 										}
 									}
 								}
@@ -899,10 +899,10 @@ namespace zalnelia
 								throw ScriptException.forError(s.getSource(), "Failed to create process launcher for command: `"+progpath+"'");
 							}
 							pl.setCwd(cwd);
-							if(args_ != null) {
-								int n1 = 0, nn1 = args_.Count;
+							if(progargs != null) {
+								int n1 = 0, nn1 = progargs.Count;
 								for(n1=0; n1<nn1; n1++) {
-									string x = args_[n1];
+									string x = progargs[n1];
 									if(x != null) {
 										pl.addToParams(x);
 									}
@@ -915,44 +915,44 @@ namespace zalnelia
 							}
 						}
 						else if(String.equals(command, "set")) {
-							string argName = Vector.get(sugargs, 0);
-							string arg0 = Vector.get(sugargs, 1);
+							string argName = Vector.get(statementArgs, 0);
+							string value = Vector.get(statementArgs, 1);
 							if(String.isEmpty(argName)) {
 								throw ScriptException.forError(s.getSource(), "`set' statement without a key");
 							}
-							props[argName] = arg0;
+							props[argName] = value;
 							// The continue has no effect here since this is the last branch work;
 							// set always overwrites, unlike setDefault which only fills empty
 							// values.
 							continue;
 						}
 						else if(String.equals(command, "setDefault")) {
-							string argName = Vector.get(sugargs, 0);
-							string arg0 = Vector.get(sugargs, 1);
+							string argName = Vector.get(statementArgs, 0);
+							string value = Vector.get(statementArgs, 1);
 							if(String.isEmpty(argName)) {
 								throw ScriptException.forError(s.getSource(), "`setDefault' statement without a key");
 							}
 							if(String.isEmpty(Map.get(props, argName))) {
-								props[argName] = arg0;
+								props[argName] = value;
 							}
 						}
 						else if(String.equals(command, "requireValue")) {
-							string argName = Vector.get(sugargs, 0);
+							string argName = Vector.get(statementArgs, 0);
 							if(String.isEmpty(Map.get(props, argName))) {
 								throw ScriptException.forError(s.getSource(), "Required value not supplied: `"+argName+"'");
 							}
 						}
 						else if(String.equals(command, "use")) {
-							usePackage(script, PackageDescription.forString(Vector.get(sugargs, 0)), props);
+							usePackage(script, PackageDescription.forString(Vector.get(statementArgs, 0)), props);
 						}
 						else if(String.equals(command, "call")) {
-							string argName = Vector.get(sugargs, 0);
+							string argName = Vector.get(statementArgs, 0);
 							if(String.isEmpty(argName)) {
 								throw ScriptException.forError(s.getSource(), "`call' statement without parameter");
 							}
 							var args1 = new List<string>();
-							for(int i = 1; i < Vector.getSize(sugargs); i++) {
-								args1.Add(Vector.get(sugargs, i));
+							for(int i = 1; i < Vector.getSize(statementArgs); i++) {
+								args1.Add(Vector.get(statementArgs, i));
 							}
 							var sf = getScriptFunction(script, argName);
 							if(sf == null) {
@@ -972,16 +972,16 @@ namespace zalnelia
 							}
 						}
 						else if(String.equals(command, "info")) {
-							Log.info(ctx, String.combine(sugargs, ' ', false));
+							Log.info(ctx, String.combine(statementArgs, ' ', false));
 						}
 						else if(String.equals(command, "warning")) {
-							Log.warning(ctx, String.combine(sugargs, ' ', false));
+							Log.warning(ctx, String.combine(statementArgs, ' ', false));
 						}
 						else if(String.equals(command, "error")) {
-							Log.error(ctx, String.combine(sugargs, ' ', false));
+							Log.error(ctx, String.combine(statementArgs, ' ', false));
 						}
 						else if(String.equals(command, "debug")) {
-							Log.debug(ctx, String.combine(sugargs, ' ', false));
+							Log.debug(ctx, String.combine(statementArgs, ' ', false));
 						}
 						else {
 							// Any other command is treated as "package/command". A .qx script in
@@ -995,9 +995,9 @@ namespace zalnelia
 							var package = pc.getPackage();
 							var scommand = pc.getCommand();
 							Log.debug(ctx, "Executing command `"+scommand+"' from package `"+package+"'");
-							var pkg = File.forPath(Map.get(props, package)).entry(scommand+".qx");
-							if(pkg.isFile()) {
-								if(!executeScriptFileFunction(cwd, pkg, null, sugargs)) {
+							var scriptFile = File.forPath(Map.get(props, package)).entry(scommand+".qx");
+							if(scriptFile.isFile()) {
+								if(!executeScriptFileFunction(cwd, scriptFile, null, statementArgs)) {
 									throw ScriptException.forError(s.getSource(), "Execution of external script function failed");
 								}
 							}
@@ -1005,10 +1005,10 @@ namespace zalnelia
 								var l = expandCommand(s.getSource(), pc, props);
 								if(l != null) {
 									l.setCwd(cwd);
-									if(sugargs != null) {
-										int n1 = 0, nn1 = sugargs.Count;
+									if(statementArgs != null) {
+										int n1 = 0, nn1 = statementArgs.Count;
 										for(n1=0; n1<nn1; n1++) {
-											string arg = sugargs[n1];
+											string arg = statementArgs[n1];
 											if(arg != null) {
 												l.addToParams(arg);
 											}
@@ -1117,11 +1117,11 @@ namespace zalnelia
 			catch(Exception e) {
 				throw ScriptException.forError(pkg.getSource(), String.asString(e));
 			}
-			var l = getInstallationDirectory(pkg);
-			if(l==null) {
+			var dir = getInstallationDirectory(pkg);
+			if(dir==null) {
 				throw ScriptException.forError(pkg.getSource(), "Failed to find cached directory even after installation");
 			}
-			string path = l.getPath()+"/data";
+			string path = dir.getPath()+"/data";
 			props[shortName] = path;
 			processExternalPackageScripts(script, File.forPath(path));
 		}
@@ -1195,11 +1195,11 @@ namespace zalnelia
 			processScript(script, props);
 			// Expansion is repeated until a pass changes nothing, so values referring to other
 			// values are resolved. More than 10 passes is treated as a reference cycle.
-			int liv = 0;
+			int passes = 0;
 			bool pass = true;
 			while(pass) {
-				liv++;
-				if(liv > 10) {
+				passes++;
+				if(passes > 10) {
 					throw ScriptException.forError(script.getSourceReference(), "Too many recursions in substituting script variables");
 				}
 				int pcount = 0;
