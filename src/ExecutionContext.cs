@@ -253,11 +253,7 @@ namespace zalnelia
 			if(desc==null) {
 				return null;
 			}
-			var dir = cacheDirectory.entry(desc.getVendor()).entry(desc.getName()).entry(desc.getVersion());
-			if(dir==null) {
-				return null;
-			}
-			return dir;
+			return cacheDirectory.entry(desc.getVendor()).entry(desc.getName()).entry(desc.getVersion());
 		}
 		
 		public bool isInstalled(PackageDescription desc)
@@ -518,11 +514,7 @@ namespace zalnelia
 				runtime.addToParams(file.getPath());
 				return runtime;
 			}
-			var r = ProcessLauncher.forFile(file, null);
-			if(r == null) {
-				return null;
-			}
-			return r;
+			return ProcessLauncher.forFile(file, null);
 		}
 		
 		public ProcessLauncher expandCommand(SourceReference source, ParsedCommand pc, Dictionary<string,string> props)
@@ -838,22 +830,20 @@ namespace zalnelia
 			var sargs = new List<string>();
 			if(args != null) {
 				int pn = 1;
-				if(args != null) {
-					int n = 0, nn = args.Count;
-					for(n=0; n<nn; n++) {
-						string arg = args[n];
-						if(arg != null) {
-							if(String.contains(arg, "=")) {
-								var p = String.split(arg, '=', 2);
-								string pk = Vector.get(p, 0);
-								if(String.isNotEmpty(pk) && function.hasParameter(pk)) {
-									props[pk] = Vector.get(p, 1);
-									continue;
-								}
+				int n = 0, nn = args.Count;
+				for(n=0; n<nn; n++) {
+					string arg = args[n];
+					if(arg != null) {
+						if(String.contains(arg, "=")) {
+							var p = String.split(arg, '=', 2);
+							string pk = Vector.get(p, 0);
+							if(String.isNotEmpty(pk) && function.hasParameter(pk)) {
+								props[pk] = Vector.get(p, 1);
+								continue;
 							}
-							props[String.forInteger(pn++)] = arg;
-							sargs.Add(arg);
 						}
+						props[String.forInteger(pn++)] = arg;
+						sargs.Add(arg);
 					}
 				}
 			}
@@ -1253,7 +1243,7 @@ namespace zalnelia
 			}
 			catch(Exception e) {
 				if(e is ScriptException) {
-					for(var error = ((ScriptException)e); error != null; error = error.getNext()) {
+					for(var error = (ScriptException)e; error != null; error = error.getNext()) {
 						Log.error(ctx, String.asString(error));
 					}
 				}
