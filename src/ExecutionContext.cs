@@ -911,7 +911,7 @@ namespace zalnelia
 								throw ScriptException.forError(s.getSource(), "`set' statement without a key");
 							}
 							props[argName] = value;
-							// The continue has no effect here since this is the last branch work;
+							// The continue has no effect here since nothing follows this if-else chain;
 							// set always overwrites, unlike setDefault which only fills empty
 							// values.
 							continue;
