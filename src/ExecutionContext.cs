@@ -940,9 +940,9 @@ namespace zalnelia
 							if(String.isEmpty(argName)) {
 								throw ScriptException.forError(s.getSource(), "`call' statement without parameter");
 							}
-							var args1 = new List<string>();
+							var callArgs = new List<string>();
 							for(int i = 1; i < Vector.getSize(statementArgs); i++) {
-								args1.Add(Vector.get(statementArgs, i));
+								callArgs.Add(Vector.get(statementArgs, i));
 							}
 							var sf = getScriptFunction(script, argName);
 							if(sf == null) {
@@ -952,7 +952,7 @@ namespace zalnelia
 								// The called function receives the caller's original properties,
 								// not the ones modified by earlier set statements in this
 								// function.
-								executeScriptFunction(script, sf, oprops, args1);
+								executeScriptFunction(script, sf, oprops, callArgs);
 							}
 							catch(ScriptException e) {
 								// Adds a "Called from here" entry so the logged chain shows each
